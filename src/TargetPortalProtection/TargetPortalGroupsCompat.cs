@@ -30,11 +30,9 @@ internal static class TargetPortalGroupsCompat
 		{
 			return false;
 		}
-		foreach (ZNet.PlayerInfo p in ZNet.instance.m_players)
+		foreach (ZNet.PlayerInfo player in ZNet.instance.m_players)
         {
-            ZNet.PlayerInfo player = p;
-            Splatform.PlatformUserID uid = player.m_userInfo.m_id;
-            if (TargetPortalProtection.Norm(uid.ToString()) != ownerIdNorm)
+            if (TargetPortalProtection.Norm(player.m_userInfo.m_id.ToString()) != ownerIdNorm)
             {
                 continue;
             }

@@ -217,8 +217,7 @@ internal static class TargetPortalProtection
         ZDO zdo = nview.GetZDO();
         if (zdo == null) return "";
 
-        string internalOwner = zdo.GetString(ZdoInternalOwnerIdKey, "");
-        string internalOwnerNorm = Norm(internalOwner);
+        string internalOwnerNorm = Norm(zdo.GetString(ZdoInternalOwnerIdKey, ""));
         if (!string.IsNullOrEmpty(internalOwnerNorm)) return internalOwnerNorm;
 
         return Norm(zdo.GetString(ZdoOwnerKey, ""));
@@ -291,9 +290,8 @@ internal static class TargetPortalProtection
 
     private static ZNetView FindNviewFromZdoid(object firstParam)
     {
-        if (!(firstParam is ZDOID))
+        if (!(firstParam is ZDOID id))
             return null;
-        ZDOID id = (ZDOID)firstParam;
 
         if (ZDOMan.instance == null || ZDOMan.instance.m_objectsByID == null)
             return null;
