@@ -140,7 +140,7 @@ internal static class TargetPortalProtection
         }
     }
 
-    private static void Center(Player p, string tokenOrText)
+    private static void ShowCenterMessage(Player p, string tokenOrText)
     {
         if (p == null) return;
         string text = tokenOrText;
@@ -385,7 +385,7 @@ internal static class TargetPortalProtection
         SyncPortalReadOnlyMetadata(nview);
         if (HasPortalAccess(nview)) return false;
 
-        if (showMessage) Center(Player.m_localPlayer, MsgProtected);
+        if (showMessage) ShowCenterMessage(Player.m_localPlayer, MsgProtected);
         return true;
     }
 
@@ -430,7 +430,7 @@ internal static class TargetPortalProtection
 
             if (!HasPortalAccess(nview))
             {
-                Center(Player.m_localPlayer, MsgProtected);
+                ShowCenterMessage(Player.m_localPlayer, MsgProtected);
                 return false;
             }
 
@@ -458,7 +458,7 @@ internal static class TargetPortalProtection
 			SyncPortalReadOnlyMetadata(nview);
             if (HasPortalAccess(nview)) return true;
 
-            Center(Player.m_localPlayer, MsgProtected);
+            ShowCenterMessage(Player.m_localPlayer, MsgProtected);
             __result = true;
             return false;
         }
@@ -479,7 +479,7 @@ internal static class TargetPortalProtection
 			SyncPortalReadOnlyMetadata(nview);
             if (HasPortalAccess(nview)) return true;
 
-            Center(Player.m_localPlayer, MsgProtected);
+            ShowCenterMessage(Player.m_localPlayer, MsgProtected);
             return false;
         }
     }
@@ -540,7 +540,7 @@ internal static class TargetPortalProtection
             Vector3 point = modifier.transform.position;
             if (IsNearProtectedTargetPortal(point))
             {
-                Center(Player.m_localPlayer, MsgTerrain);
+                ShowCenterMessage(Player.m_localPlayer, MsgTerrain);
                 return false;
             }
 
