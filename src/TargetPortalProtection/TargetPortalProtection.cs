@@ -46,7 +46,7 @@ internal static class TargetPortalProtection_DisablePortalWoodMobTargeting
 [HarmonyPatch]
 internal static class TargetPortalProtection
 {
-    private const float DefaultTerrainProtectionRadius = 5f;
+    internal const float DefaultTerrainProtectionRadius = 5f;
 
     private const string ZdoOwnerKey = "TargetPortal PortalOwnerId";
     private const string ZdoOwnerNameKey = "TargetPortal PortalOwnerName";

@@ -23,7 +23,8 @@ public class TargetPortalProtectionPlugin : BaseUnityPlugin
             "Protect the portals of TargetPortal.");
         CE_TargetPortalProtection_AdminBypass = Config.Bind("General", "AdminBypass", true,
             "Admins may do what a portal's owner may.");
-        CE_TargetPortalProtection_TerrainProtectionRadius = Config.Bind("General", "TerrainProtectionRadius", 5f,
+        CE_TargetPortalProtection_TerrainProtectionRadius = Config.Bind("General", "TerrainProtectionRadius",
+            TargetPortalProtection.DefaultTerrainProtectionRadius,
             "No terrain change within this many metres of a protected portal; 0 turns it off.");
         CE_TargetPortalProtection_AllowGroupMembersAccess = Config.Bind("General", "AllowGroupMembersAccess", true,
             "Members of the owner's group may change a Group mode portal (Groups mod).");
